@@ -35,13 +35,13 @@ namespace GalleLia
 
         /// <summary>
         /// Background loop for the colored bar. It never exits and relies on IsBackground so it
-        /// does not keep the process alive. It repaints only while workerstart is true.
+        /// does not keep the process alive. It repaints only while worker is true.
         /// </summary>
         private void workerThread()
         {
             while (true)
             {
-                if (workerstart)
+                if (worker)
                 {
                     // "ff" gives the two-digit hundredths of the current second, and Substring(1,
                     // 1) keeps the last digit. For example, 12:00:00.47 gives "47", then "7",
