@@ -118,6 +118,8 @@ namespace GalleLia
                     }
                 }
 
+                // Stays false unless cmd ran every SETACL step and exited with 0.
+                bool aclDone = false;
                 try
                 {
                     try
@@ -146,6 +148,7 @@ namespace GalleLia
                         // The deletions below depend on these permission changes, so the handler
                         // waits for cmd to finish first.
                         proc.WaitForExit();
+                        aclDone = proc.ExitCode == 0;
                     }
                     catch
                     {
@@ -157,6 +160,14 @@ namespace GalleLia
                     StateText.Text = string.Format("{0}\n환경설정1을 마쳤습니다.", StateText.Text);
                     worker = false;
                     Thread.Sleep(1000);
+                }
+                // Without the permission changes the deletions cannot work, so the run stops here
+                // and the button can be pressed again.
+                if (!aclDone)
+                {
+                    StateText.Text = string.Format("{0}\n작업에 실패되었습니다. 다시 한번 시도해주십시오.", StateText.Text);
+                    workerstart = false;
+                    return;
                 }
                 
                 
