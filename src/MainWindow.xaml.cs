@@ -226,8 +226,8 @@ namespace GalleLia
                     Thread.Sleep(1000);
                 }
 
-                // resultCount is the number of subkeys still under Audio after the deletions. It
-                // stays 0 if the Audio key itself cannot be opened.
+                // resultCount is the number of the deleted keys (Capture, Render) still under Audio.
+                // It stays 0 if the Audio key itself cannot be opened.
                 int resultCount = 0;
                 try
                 {
@@ -242,7 +242,10 @@ namespace GalleLia
                         {
                             Console.WriteLine(String.Format("### {0} ###", subkey));
                             StateText.Text = string.Format("{0}\n{1}을 확인 하였습니다.", StateText.Text, subkey);
-                            resultCount += 1;
+                            if (subkey.Equals("Capture", StringComparison.OrdinalIgnoreCase) || subkey.Equals("Render", StringComparison.OrdinalIgnoreCase))
+                            {
+                                resultCount += 1;
+                            }
                         }
                     }
                     else
@@ -260,10 +263,9 @@ namespace GalleLia
                     worker = false;
                 }
 
-                // More than two remaining subkeys is treated as a failure. For example, if Capture
-                // and Render both survive alongside one other key, the count is 3 and the run
-                // fails. Clearing workerstart lets the user press the button again.
-                if (resultCount > 2)
+                // Capture or Render surviving the deletions is a failure. Clearing workerstart lets
+                // the user press the button again.
+                if (resultCount > 0)
                 {
                     StateText.Text = string.Format("{0}\n작업에 실패되었습니다. 다시 한번 시도해주십시오.", StateText.Text);
                     workerstart = false;
