@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Win32;
 using System.Windows.Media;
@@ -73,7 +74,7 @@ namespace GalleLia
                 Thread.Sleep(300);
             }
         }
-        private void Btn_Click(object sender, RoutedEventArgs e)
+        private async void Btn_Click(object sender, RoutedEventArgs e)
         {
             // This guard blocks a second run while one is in progress. workerstart is reset only
             // on the failure path, so after a successful run the button does nothing until the
@@ -87,7 +88,7 @@ namespace GalleLia
                 StateText.Text = "";
 
                 StateText.Text = string.Format("{0}\n복구를 위한 환경을 확인합니다.", StateText.Text);
-                Thread.Sleep(1000);
+                await Task.Delay(1000);
 
                 Console.WriteLine("### ACL파일을 생성합니다 ###");
                 FileInfo fileInfo = new FileInfo(String.Format(@"{0}\SetACL.exe", filePath));
@@ -146,8 +147,9 @@ namespace GalleLia
                         proc.StartInfo.Verb = "runas";
                         proc.Start();
                         // The deletions below depend on these permission changes, so the handler
-                        // waits for cmd to finish first.
-                        proc.WaitForExit();
+                        // waits for cmd to finish first, on a pool thread so that the window keeps
+                        // repainting.
+                        await Task.Run(() => proc.WaitForExit());
                         aclDone = proc.ExitCode == 0;
                     }
                     catch
@@ -159,7 +161,7 @@ namespace GalleLia
                 {
                     StateText.Text = string.Format("{0}\n환경설정1을 마쳤습니다.", StateText.Text);
                     worker = false;
-                    Thread.Sleep(1000);
+                    await Task.Delay(1000);
                 }
                 // Without the permission changes the deletions cannot work, so the run stops here
                 // and the button can be pressed again.
@@ -197,7 +199,7 @@ namespace GalleLia
                 {
                     StateText.Text = string.Format("{0}\n환경설정2-1을 마쳤습니다.", StateText.Text);
                     worker = false;
-                    Thread.Sleep(1000);
+                    await Task.Delay(1000);
                 }
 
 
@@ -223,7 +225,7 @@ namespace GalleLia
                 {
                     StateText.Text = string.Format("{0}\n환경설정2-2를 마쳤습니다.", StateText.Text);
                     worker = false;
-                    Thread.Sleep(1000);
+                    await Task.Delay(1000);
                 }
 
                 // resultCount is the number of the deleted keys (Capture, Render) still under Audio.
