@@ -16,6 +16,8 @@ namespace GalleLia
     {
         private static bool worker { get; set; }
         private static bool workerstart { get; set; }
+        // The bar loop never exits, so it is started on the first press only.
+        private Thread barThread;
         /// <summary>
         /// SetACL.exe is written to this directory so that cmd can find it by the bare name SETACL
         /// through the default PATH.
@@ -82,9 +84,12 @@ namespace GalleLia
             if (!workerstart)
             {
                 workerstart = true;
-                Thread t = new Thread(workerThread);
-                t.IsBackground = true;
-                t.Start();
+                if (barThread == null)
+                {
+                    barThread = new Thread(workerThread);
+                    barThread.IsBackground = true;
+                    barThread.Start();
+                }
                 StateText.Text = "";
 
                 StateText.Text = string.Format("{0}\n복구를 위한 환경을 확인합니다.", StateText.Text);
