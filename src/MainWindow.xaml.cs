@@ -156,6 +156,7 @@ namespace GalleLia
                         // repainting.
                         await Task.Run(() => proc.WaitForExit());
                         aclDone = proc.ExitCode == 0;
+                        proc.Close();
                     }
                     catch
                     {
@@ -254,6 +255,7 @@ namespace GalleLia
                                 resultCount += 1;
                             }
                         }
+                        keys.Close();
                     }
                     else
                     {
