@@ -50,14 +50,14 @@ namespace GalleLia
                     // 1) keeps the last digit. For example, 12:00:00.47 gives "47", then "7",
                     // which is odd, so the bar turns Salmon. The color is picked by whichever
                     // digit falls on each tick.
-                    string xx = DateTime.Now.ToString("ff").Substring(1, 1);
-                    Console.WriteLine(xx);
+                    string lastDigit = DateTime.Now.ToString("ff").Substring(1, 1);
+                    Console.WriteLine(lastDigit);
                     // Bar is a UI element, so it can only be changed on the dispatcher thread.
                     Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
                         try
                         {
-                            if (xx == "0" || xx == "2" || xx == "4" || xx == "6" || xx == "8")
+                            if (lastDigit == "0" || lastDigit == "2" || lastDigit == "4" || lastDigit == "6" || lastDigit == "8")
                             {
                                 Bar.Background = Brushes.LightSteelBlue;
                             }
