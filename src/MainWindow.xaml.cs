@@ -242,11 +242,11 @@ namespace GalleLia
                     StateText.Text = string.Format("{0}\n작업사항을 체크합니다.", StateText.Text);
                     worker = true;
 
-                    RegistryKey keys = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\MMDevices\Audio");
+                    RegistryKey audioKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\MMDevices\Audio");
 
-                    if (keys != null)
+                    if (audioKey != null)
                     {
-                        foreach (string subkey in keys.GetSubKeyNames())
+                        foreach (string subkey in audioKey.GetSubKeyNames())
                         {
                             Console.WriteLine(String.Format("### {0} ###", subkey));
                             StateText.Text = string.Format("{0}\n{1}을 확인 하였습니다.", StateText.Text, subkey);
@@ -255,7 +255,7 @@ namespace GalleLia
                                 resultCount += 1;
                             }
                         }
-                        keys.Close();
+                        audioKey.Close();
                     }
                     else
                     {
